@@ -1,12 +1,14 @@
+using System;
 using System.Web;
 
 public class ACC_ConnectionClass
 {
     /// <summary>
-    /// Every call returns the same fixed SQL Server connection text.
+    /// The SQL Server connection text: the setting SCHOOLDB_CONNECTION where it is set, else a fixed text.
     /// </summary>
     public static string connectionStringSQL()
     {
-        return "Data Source=203.0.113.10;Initial Catalog=schooldb;Persist Security Info=True;User ID=school;Password=<PASSWORD>";
+        return Environment.GetEnvironmentVariable("SCHOOLDB_CONNECTION") ??
+            "Data Source=203.0.113.10;Initial Catalog=schooldb;Persist Security Info=True;User ID=school;Password=<PASSWORD>";
     }
 }

@@ -22,7 +22,7 @@ public class AttendanceController : ControllerBase
     private readonly IHubContext<AttendanceHub> _hub;
     public AttendanceController(IConfiguration configuration, IHttpClientFactory httpClientFactory, IHubContext<AttendanceHub> hub)
     {
-        _connectionString = ConnectionClass.connectionStringSQL();
+        _connectionString = ACC_ConnectionClass.connectionStringSQL();
         _httpClientFactory = httpClientFactory;
         _hub = hub;
     }

@@ -27,7 +27,7 @@ public class HomeController : Controller
         if (string.IsNullOrWhiteSpace(name))
             name = "Unknown";
 
-        await _hub.Clients.All.SendAsync("ReceiveAttendanceUpdate", name, DateTime.Now.ToString("hh:mm:ss tt"));
+        await _hub.Clients.All.SendAsync("ReceiveAttendanceUpdate", name, "/IMG/JORDAN.jpg", DateTime.Now.ToString("hh:mm:ss tt"));
         await _hub.Clients.All.SendAsync("SendNotify",  name);
         return Ok(new { success = true });
     }

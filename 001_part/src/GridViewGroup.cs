@@ -1,0 +1,4 @@
+public class GridViewGroup
+{
+    public string Name { get; set; }
+}

@@ -1,0 +1,12 @@
+CREATE TABLE dbo.BranchMst (BranchID INT, BranchName NVARCHAR(100), MobileNo NVARCHAR(20), SMSID NVARCHAR(100), Status NVARCHAR(1));
+CREATE TABLE dbo.Device_Master (Branchid INT, IpName NVARCHAR(50), AttendanceType NVARCHAR(10), Isactive BIT);
+CREATE TABLE dbo.StudentMaster (studentid INT, studentname NVARCHAR(100), FatherMobileNo NVARCHAR(20), clientid NVARCHAR(16), status BIT, BranchID INT);
+CREATE TABLE dbo.Student_Attandence (StuName NVARCHAR(100), StuRefIdFK INT, PunchDate DATE, PunchTime TIME, Createdate DATETIME, BranchId INT, OrgId NVARCHAR(50), MachineId NVARCHAR(100), EmpiUniqID NVARCHAR(16));
+CREATE TABLE dbo.EmpMaster (id INT, empname NVARCHAR(100), mobno NVARCHAR(20), EmpDeviceID NVARCHAR(16), status BIT, BranchID INT);
+CREATE TABLE dbo.Card_Masters (CardId INT, Branchidfk INT);
+CREATE TABLE dbo.Staff_Allotment_Card (CardId_FK INT, EmpId_FK INT);
+CREATE TABLE dbo.Staff_Attandence (EventName NVARCHAR(100), UserRefId INT, PunchDate DATE, PunchTime TIME, Createdate DATETIME, BranchId INT, OrgId NVARCHAR(50), MachineId NVARCHAR(100), EmpiUniqID NVARCHAR(16));
+CREATE TABLE dbo.ErrorDetail (ErrorMessage NVARCHAR(MAX));
+CREATE TABLE dbo.ConfrimSmsSend (SmsContent NVARCHAR(MAX), Status NVARCHAR(1), UserId INT, branch_Id INT, messageType NVARCHAR(50), MsgEmpStu NVARCHAR(10), CreateDate DATETIME);
+CREATE TABLE dbo.AttUserDetail (Att_Uname NVARCHAR(100), MachineUid_FK INT);
+CREATE TABLE dbo.AttandanceStatus (AttStatusID INT, StatusName NVARCHAR(50));
