@@ -55,22 +55,18 @@ void Serve(TcpClient client)
                 r.ReadBytes(r.ReadInt32() - 4);
                 Execute(db, o, Encoding.Unicode.GetString(r.ReadBytes(data.Length)), [], false);
             }
-            else if (type == 0x03) // RPC: sp_executesql
+            else if (type == 0x03) // RPC: sp_executesql, then its named parameters
             {
                 r.ReadBytes(r.ReadInt32() - 4);
-                var named = r.ReadUInt16() == 0xFFFF && r.ReadUInt16() == 10;
-                r.ReadUInt16();
+                r.ReadBytes(6); // 0xFFFF, the procedure id 10, the option flags
                 var parameters = new List<(string, object)>();
-                while (named && r.BaseStream.Position < data.Length)
+                while (r.BaseStream.Position < data.Length)
                 {
                     var name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
                     r.ReadByte();
                     parameters.Add((name, Value(r)));
                 }
-                if (named)
-                    Execute(db, o, (string)parameters[0].Item2, parameters.Skip(2), true);
-                else
-                    Error(o, 0xFF, true, "Only sp_executesql is supported.");
+                Execute(db, o, (string)parameters[0].Item2, parameters.Skip(2), true);
                 o.Write((byte)0x79);
                 o.Write(0);
                 Done(o, 0xFE, 0, 0, 0);
@@ -101,7 +97,7 @@ static (int, byte[]) Receive(Stream stream)
 
 static void Send(Stream stream, byte[] data)
 {
-    for (int at = 0, n; at < data.Length || at == 0; at += n)
+    for (int at = 0, n; ; at += n)
     {
         n = Math.Min(4088, data.Length - at);
         var last = at + n == data.Length;
@@ -209,24 +205,19 @@ static void Execute(SqliteConnection db, BinaryWriter o, string sql, IEnumerable
         var affected = reader.RecordsAffected;
         Done(o, done, (affected >= 0 ? 0x10 : 0) | (rpc ? 1 : 0), 0, Math.Max(affected, 0));
     }
-    catch (Exception e) when (e is SqliteException or NotSupportedException)
+    catch (SqliteException e)
     {
-        Error(o, done, rpc, e.Message);
+        o.Write((byte)0xAA);
+        o.Write((ushort)(14 + e.Message.Length * 2));
+        o.Write(50000);
+        o.Write((byte)1);
+        o.Write((byte)16);
+        o.Write((ushort)e.Message.Length);
+        o.Write(Encoding.Unicode.GetBytes(e.Message));
+        o.Write((ushort)0);
+        o.Write(0);
+        Done(o, done, rpc ? 3 : 2, 0, 0);
     }
-}
-
-static void Error(BinaryWriter o, byte done, bool rpc, string message)
-{
-    o.Write((byte)0xAA);
-    o.Write((ushort)(14 + message.Length * 2));
-    o.Write(50000);
-    o.Write((byte)1);
-    o.Write((byte)16);
-    o.Write((ushort)message.Length);
-    o.Write(Encoding.Unicode.GetBytes(message));
-    o.Write((ushort)0);
-    o.Write(0);
-    Done(o, done, rpc ? 3 : 2, 0, 0);
 }
 
 static void Name(BinaryWriter o, string name)
