@@ -1,7 +1,7 @@
 INSERT INTO dbo.BranchMst VALUES (1, 'Main Branch', '9800000000', 'SAMPLEKEY', 'A');
 INSERT INTO dbo.Device_Master VALUES (1, 'ORG1M1', 'S#E', 1);
-INSERT INTO dbo.StudentMaster VALUES (101, 'Asha Rao', '9811111111', 'STU001', 1, 1);
-INSERT INTO dbo.StudentMaster VALUES (102, 'Ravi Kumar', '9822222222', 'STU002', 1, 1);
+INSERT INTO dbo.StudentMaster VALUES (1, 'Asha Rao', '9811111111', 'STU001', 1, 1);
+INSERT INTO dbo.StudentMaster VALUES (2, 'Ravi Kumar', '9822222222', 'STU002', 1, 1);
 INSERT INTO dbo.EmpMaster VALUES (1, 'Meena Iyer', '9833333333', 'EMP001', 1, 1);
 INSERT INTO dbo.EmpMaster VALUES (2, 'Suresh Nair', '9844444444', 'EMP002', 1, 1);
 INSERT INTO dbo.Card_Masters VALUES (1, 1);

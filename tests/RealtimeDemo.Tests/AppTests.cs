@@ -52,21 +52,31 @@ public class AppTests(AppFixture fixture) : IClassFixture<AppFixture>
     {
         Assert.Equal("$RFID=0#", await Punch("STU001,02122026080000,NOPE,02122026080100"));
 
-        Assert.Equal([["Asha Rao", 101L, "STU001"], ["Unknown", 0L, "NOPE"]],
+        Assert.Equal([["Asha Rao", 1L, "STU001"], ["Unknown", 0L, "NOPE"]],
             Rows("SELECT StuName, StuRefIdFK, EmpiUniqID FROM Student_Attandence WHERE PunchDate = @p ORDER BY PunchTime", "2026-12-02"));
         Assert.StartsWith("SMS to 9811111111: DEAR ASHA RAO,", Assert.Single(await Texts("02-DEC-2026")));
     }
 
     [Fact]
-    public async Task TheSameCardAgainThatDayIsRecordedButNotTextedAgain()
+    public async Task TheSameCardAgainThatDayIsRecordedButNotTextedAgainWhileStaffWithTheSameIdIs()
     {
         await Punch("STU002,03122026080000");
+        await Punch("EMP002,03122026080500");
         await Punch("STU002,03122026120000");
 
-        Assert.Equal(2, Rows("SELECT StuName FROM Student_Attandence WHERE PunchDate = @p", "2026-12-03").Count);
-        Assert.Single(Rows("SELECT UserId FROM ConfrimSmsSend WHERE CreateDate = @p", "2026-12-03"));
+        Assert.Equal(2, Rows("SELECT StuName FROM Student_Attandence WHERE PunchDate = @p AND StuRefIdFK = 2", "2026-12-03").Count);
+        Assert.Equal([[2L, "EMP"], [2L, "STU"]], Rows("SELECT UserId, MsgEmpStu FROM ConfrimSmsSend WHERE CreateDate = @p ORDER BY MsgEmpStu", "2026-12-03"));
         await Task.Delay(500);
-        Assert.Single(await Texts("03-DEC-2026"));
+        Assert.Equal(2, (await Texts("03-DEC-2026")).Length);
+    }
+
+    [Fact]
+    public async Task ANamedEncodedListIsReadAndATrailingCommaPassedOver()
+    {
+        await http.GetStringAsync("/Attendance/studentattendance?qs=%24ORG1%2CM1%2CSTU001%2C05122026080000");
+        Assert.Equal("$RFID=0#", await Punch("STU002,05122026080100,"));
+
+        Assert.Equal([["STU001"], ["STU002"]], Rows("SELECT EmpiUniqID FROM Student_Attandence WHERE PunchDate = @p ORDER BY PunchTime", "2026-12-05"));
     }
 
     [Fact]
@@ -77,6 +87,7 @@ public class AppTests(AppFixture fixture) : IClassFixture<AppFixture>
         Assert.Equal("No RFID processed.", await Punch(""));
         Assert.Equal([["Step 1 ?$ORG1,M1"], ["StepError: invalid query params"]], Rows("SELECT ErrorMessage FROM ErrorDetail").TakeLast(2));
         Assert.Equal("$RFID=0#", await Punch("STU001,0412202608"));
+        Assert.False((await http.GetAsync("/Attendance/studentattendance?$ORG1,M1,STU001,31022026080000")).IsSuccessStatusCode);
         Assert.Equal(before, Rows(punches));
     }
 

@@ -78,9 +78,9 @@ public class AttendanceController : ControllerBase
                     var qsValue = rawQuery;
                     string[] parts = qsValue.Split('&');
 
-                    // Explode comma-separated values into a flat list
+                    // Explode each parameter's value (all of it when it has no name), decoded, into a flat list
                     List<string> expanded = new List<string>();
-                    foreach (var p in parts)
+                    foreach (var p in parts.Select(part => Uri.UnescapeDataString(part.Substring(part.IndexOf('=') + 1))))
                     {
                         if (p.Contains(","))
                         {
@@ -102,7 +102,7 @@ public class AttendanceController : ControllerBase
             if (querystring.Length > 2)
             {
                 int index = 2;
-                while (index < querystring.Length)
+                while (index + 1 < querystring.Length)
                 {
                     string orgId = querystring[0];
                     string newOrgId = RemoveSpecialChars(orgId);
@@ -181,7 +181,7 @@ public class AttendanceController : ControllerBase
                                             int insert = await command.ExecuteNonQueryAsync();
                                             if (insert > 0)
                                             {
-                                                lblmsg = await SendSms(branchid, punchdate, empid, punchtime.ToString("HH:mm:ss tt"), uname, mob, "Stu");
+                                                lblmsg = await SendSms(branchid, punchdate, empid, punchtime.ToString("HH:mm:ss"), uname, mob, "Stu");
                                             }
                                         }
                                     }
@@ -247,7 +247,7 @@ public class AttendanceController : ControllerBase
                                             if (insert > 0)
                                             {
                                                 lblmsg = await SendSms(branchid, punchdate, empid, punchtime.ToString("HH:mm:ss"), uname, mob, "Emp");
-                                                await _hub.Clients.All.SendAsync("ReceiveAttendanceUpdate", uname, "/IMG/JORDAN.jpg", DateTime.Now.ToString("hh:mm:ss tt"));
+                                                await _hub.Clients.All.SendAsync("ReceiveAttendanceUpdate", uname, "/IMG/JORDAN.jpg", punchtime.ToString("hh:mm:ss tt"));
 
                                                 // we don't need to insert absent record in the database.
                                                 // we can get the absent list from the database and sent it through hub.
@@ -277,6 +277,8 @@ public class AttendanceController : ControllerBase
         catch (Exception ex)
         {
             await InsertErrorLogAsync(ex.ToString());
+            // no "$RFID=0#" when the punches were not all saved
+            return StatusCode(StatusCodes.Status500InternalServerError);
         }
         if (!string.IsNullOrEmpty(rfId))
         {
@@ -353,11 +355,12 @@ public class AttendanceController : ControllerBase
         using (SqlConnection con = new SqlConnection(_connectionString))
         {
             await con.OpenAsync();
-            var checkSql = "select * from ConfrimSmsSend where Status='A' and branch_Id=@branchid AND convert(date,CreateDate)=@punchdate and UserId=@empid";
+            var checkSql = "select * from ConfrimSmsSend where Status='A' and branch_Id=@branchid AND convert(date,CreateDate)=@punchdate and UserId=@empid and MsgEmpStu=@msgempstu";
             SqlCommand rcmd = new SqlCommand(checkSql, con);
             rcmd.Parameters.AddWithValue("@branchid", branchid);
             rcmd.Parameters.AddWithValue("@punchdate", punchdate);
             rcmd.Parameters.AddWithValue("@empid", empid);
+            rcmd.Parameters.AddWithValue("@msgempstu", smgflg.ToUpper());
 
             var confirmRdr = await rcmd.ExecuteReaderAsync();
             if (!confirmRdr.HasRows)
@@ -384,7 +387,7 @@ public class AttendanceController : ControllerBase
                 string sendcontent = $"Dear {uname}, Your attendance for ({Convert.ToDateTime(punchdate).ToString("dd-MMM-yyyy")}) has been marked at {iDate}. Regards {brnchname}";
                 if (!string.IsNullOrEmpty(sendcontent))
                 {
-                    string url = mFt.Replace("@mob", mobno).Replace("@mess", sendcontent.ToUpper());
+                    string url = mFt.Replace("@mob", mobno).Replace("@mess", Uri.EscapeDataString(sendcontent.ToUpper()));
                     string result = await ApiCall(url);
                     if (result != "0")
                     {
@@ -394,13 +397,14 @@ public class AttendanceController : ControllerBase
                         {
                             lblmsg = "SMS sent.";
                             var cm = @"INSERT INTO ConfrimSmsSend(SmsContent,Status,UserId, branch_Id,messageType,MsgEmpStu,CreateDate)
-                                    VALUES (@content,'A',@empid,@branchid,'Attendance','EMP',@punchdate)";
+                                    VALUES (@content,'A',@empid,@branchid,'Attendance',@msgempstu,@punchdate)";
 
                             SqlCommand smscommand = new SqlCommand(cm, con);
                             smscommand.Parameters.AddWithValue("@content", sendcontent.ToUpper());
                             smscommand.Parameters.AddWithValue("@empid", empid);
                             smscommand.Parameters.AddWithValue("@branchid", branchid);
                             smscommand.Parameters.AddWithValue("@punchdate", punchdate);
+                            smscommand.Parameters.AddWithValue("@msgempstu", smgflg.ToUpper());
                             int smcmd = await smscommand.ExecuteNonQueryAsync();
                             if (smcmd > 0)
                                 lblmsg += " and SMS Confirmed.";
