@@ -38,7 +38,6 @@ public class AttendanceController : ControllerBase
             // Log raw query string
             await InsertErrorLogAsync("Step 1 " + HttpContext.Request.QueryString.Value);
 
-            // === Array 1: Original logic ===
             string[] querystring = new string[20];
             if (HttpContext.Request.Query.Count > 0)
             {
@@ -49,7 +48,7 @@ public class AttendanceController : ControllerBase
                 querystring = qsVal.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            // === Build Array 2: flatten all query params/values ===
+            // Flatten all query params/values
             var valuesList = new List<string>();
             foreach (var kvp in HttpContext.Request.Query)
             {
@@ -67,7 +66,7 @@ public class AttendanceController : ControllerBase
             }
             string[] values = valuesList.ToArray();
 
-            // === Rebuild querystring from the raw query string ===
+            // Rebuild querystring from the raw query string
             var rawQuery = HttpContext.Request.QueryString.Value; // e.g. "?qs=A,B,C,D"
             {
                 // Strip leading "?" if present
@@ -98,7 +97,7 @@ public class AttendanceController : ControllerBase
             }
 
 
-            // === Validate and process ===
+            // Validate and process
             if (querystring.Length > 2)
             {
                 int index = 2;
@@ -130,7 +129,7 @@ public class AttendanceController : ControllerBase
                         var punchtime = DateTime.Parse(punchtime1);
                         tot = formatted;
 
-                        // --- Database interactions ---
+                        // Database interactions
                         using (SqlConnection con = new SqlConnection(_connectionString))
                         {
 
