@@ -8,7 +8,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-public class GridViewGroupList : System.Collections.Generic.List<GridViewGroup>
+public class GridViewGroupList : List<GridViewGroup>
 {
     /// <summary>
     /// Lookup by name returns null, not an exception, when no group matches.

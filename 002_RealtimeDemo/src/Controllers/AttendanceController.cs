@@ -68,32 +68,29 @@ public class AttendanceController : ControllerBase
 
             // Rebuild querystring from the raw query string
             var rawQuery = HttpContext.Request.QueryString.Value; // e.g. "?qs=A,B,C,D"
+            // Strip leading "?" if present
+            if (!string.IsNullOrEmpty(rawQuery))
             {
-                // Strip leading "?" if present
-                if (!string.IsNullOrEmpty(rawQuery))
+                rawQuery = rawQuery.TrimStart('?');   // => "qs=A,B,C,D"
+
+                string[] parts = rawQuery.Split('&');
+
+                // Explode each parameter's value (all of it when it has no name), decoded, into a flat list
+                List<string> expanded = new List<string>();
+                foreach (var p in parts.Select(part => Uri.UnescapeDataString(part.Substring(part.IndexOf('=') + 1))))
                 {
-                    rawQuery = rawQuery.TrimStart('?');   // => "qs=A,B,C,D"
-
-                    var qsValue = rawQuery;
-                    string[] parts = qsValue.Split('&');
-
-                    // Explode each parameter's value (all of it when it has no name), decoded, into a flat list
-                    List<string> expanded = new List<string>();
-                    foreach (var p in parts.Select(part => Uri.UnescapeDataString(part.Substring(part.IndexOf('=') + 1))))
+                    if (p.Contains(","))
                     {
-                        if (p.Contains(","))
-                        {
-                            var subParts = p.Split(',');
-                            expanded.AddRange(subParts);
-                        }
-                        else
-                        {
-                            expanded.Add(p);
-                        }
+                        var subParts = p.Split(',');
+                        expanded.AddRange(subParts);
                     }
-
-                    querystring = expanded.ToArray();
+                    else
+                    {
+                        expanded.Add(p);
+                    }
                 }
+
+                querystring = expanded.ToArray();
             }
 
 
@@ -125,8 +122,7 @@ public class AttendanceController : ControllerBase
                         DateTime parsedDate = DateTime.ParseExact(rfidTot, expectedDateFormat, CultureInfo.InvariantCulture);
                         string formatted = parsedDate.ToString("yyyy-MM-dd HH:mm:ss");
                         string punchdate = parsedDate.ToString("yyyy-MM-dd");
-                        string punchtime1 = parsedDate.ToString("HH:mm:ss");
-                        var punchtime = DateTime.Parse(punchtime1);
+                        var punchtime = DateTime.Parse(parsedDate.ToString("HH:mm:ss"));
                         tot = formatted;
 
                         // Database interactions
@@ -380,7 +376,7 @@ public class AttendanceController : ControllerBase
                 branchRdr.Close();
                 var mFt = "http://msg.icloudsms.com/rest/services/sendSMS/sendGroupSms?AUTH_KEY=" + smssid + "&message=@mess&senderId=SYVARIX&routeId=1&mobileNos=@mob&smsContentType=english";
                 DateTime dep = Convert.ToDateTime(punchdate);
-                string iDate = (dep).ToShortDateString() + " " + punchtime;
+                string iDate = dep.ToShortDateString() + " " + punchtime;
                 dep = Convert.ToDateTime(iDate);
                 iDate = dep.ToString("hh:mm tt");
                 string sendcontent = $"Dear {uname}, Your attendance for ({Convert.ToDateTime(punchdate).ToString("dd-MMM-yyyy")}) has been marked at {iDate}. Regards {brnchname}";
@@ -422,9 +418,7 @@ public class AttendanceController : ControllerBase
         var httpClient = _httpClientFactory.CreateClient();
         try
         {
-
-            string json = await httpClient.GetStringAsync(url);
-            return json;
+            return await httpClient.GetStringAsync(url);
         }
         catch
         {
