@@ -344,7 +344,7 @@ public class AttendanceController : ControllerBase
             await cmd.ExecuteNonQueryAsync();
         }
     }
-    private async Task<string> SendSms(int branchid, string punchdate, int empid, string punchtime, string uname, string mobno, string smgflg)
+    private async Task<string> SendSms(int branchid, string punchdate, int empid, string punchtime, string uname, string mobno, string msgEmpStu)
     {
         string lblmsg = string.Empty;
         using (SqlConnection con = new SqlConnection(_connectionString))
@@ -355,7 +355,7 @@ public class AttendanceController : ControllerBase
             rcmd.Parameters.AddWithValue("@branchid", branchid);
             rcmd.Parameters.AddWithValue("@punchdate", punchdate);
             rcmd.Parameters.AddWithValue("@empid", empid);
-            rcmd.Parameters.AddWithValue("@msgempstu", smgflg.ToUpper());
+            rcmd.Parameters.AddWithValue("@msgempstu", msgEmpStu.ToUpper());
 
             var confirmRdr = await rcmd.ExecuteReaderAsync();
             if (!confirmRdr.HasRows)
@@ -374,15 +374,15 @@ public class AttendanceController : ControllerBase
                     brnchname = branchRdr["BranchName"].ToString(); 
                 }
                 branchRdr.Close();
-                var mFt = "http://msg.icloudsms.com/rest/services/sendSMS/sendGroupSms?AUTH_KEY=" + smssid + "&message=@mess&senderId=SYVARIX&routeId=1&mobileNos=@mob&smsContentType=english";
-                DateTime dep = Convert.ToDateTime(punchdate);
-                string iDate = dep.ToShortDateString() + " " + punchtime;
-                dep = Convert.ToDateTime(iDate);
-                iDate = dep.ToString("hh:mm tt");
-                string sendcontent = $"Dear {uname}, Your attendance for ({Convert.ToDateTime(punchdate).ToString("dd-MMM-yyyy")}) has been marked at {iDate}. Regards {brnchname}";
+                var smsUrl = "http://msg.icloudsms.com/rest/services/sendSMS/sendGroupSms?AUTH_KEY=" + smssid + "&message=@mess&senderId=SYVARIX&routeId=1&mobileNos=@mob&smsContentType=english";
+                DateTime punchAt = Convert.ToDateTime(punchdate);
+                string punchAtText = punchAt.ToShortDateString() + " " + punchtime;
+                punchAt = Convert.ToDateTime(punchAtText);
+                punchAtText = punchAt.ToString("hh:mm tt");
+                string sendcontent = $"Dear {uname}, Your attendance for ({Convert.ToDateTime(punchdate).ToString("dd-MMM-yyyy")}) has been marked at {punchAtText}. Regards {brnchname}";
                 if (!string.IsNullOrEmpty(sendcontent))
                 {
-                    string url = mFt.Replace("@mob", mobno).Replace("@mess", Uri.EscapeDataString(sendcontent.ToUpper()));
+                    string url = smsUrl.Replace("@mob", mobno).Replace("@mess", Uri.EscapeDataString(sendcontent.ToUpper()));
                     string result = await ApiCall(url);
                     if (result != "0")
                     {
@@ -391,17 +391,17 @@ public class AttendanceController : ControllerBase
                         if (responseStatus.Length > 1 && responseStatus[1].Trim('"') == "3001")
                         {
                             lblmsg = "SMS sent.";
-                            var cm = @"INSERT INTO ConfrimSmsSend(SmsContent,Status,UserId, branch_Id,messageType,MsgEmpStu,CreateDate)
+                            var insertSql = @"INSERT INTO ConfrimSmsSend(SmsContent,Status,UserId, branch_Id,messageType,MsgEmpStu,CreateDate)
                                     VALUES (@content,'A',@empid,@branchid,'Attendance',@msgempstu,@punchdate)";
 
-                            SqlCommand smscommand = new SqlCommand(cm, con);
+                            SqlCommand smscommand = new SqlCommand(insertSql, con);
                             smscommand.Parameters.AddWithValue("@content", sendcontent.ToUpper());
                             smscommand.Parameters.AddWithValue("@empid", empid);
                             smscommand.Parameters.AddWithValue("@branchid", branchid);
                             smscommand.Parameters.AddWithValue("@punchdate", punchdate);
-                            smscommand.Parameters.AddWithValue("@msgempstu", smgflg.ToUpper());
-                            int smcmd = await smscommand.ExecuteNonQueryAsync();
-                            if (smcmd > 0)
+                            smscommand.Parameters.AddWithValue("@msgempstu", msgEmpStu.ToUpper());
+                            int inserted = await smscommand.ExecuteNonQueryAsync();
+                            if (inserted > 0)
                                 lblmsg += " and SMS Confirmed.";
                         }
                     }
